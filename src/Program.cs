@@ -169,8 +169,10 @@ namespace ShakeyUploader
             string AVRDudeConf;
             string FileName;
 
-            // Escape exits the tool. A key that is not Escape is consumed by this check.
-            while (!Console.KeyAvailable || Console.ReadKey(true).Key != ConsoleKey.Escape)
+            ConsoleKeyInfo key = new ConsoleKeyInfo();
+
+            // Escape exits the tool. Each key is read once, by the keypress check below.
+            while (key.Key != ConsoleKey.Escape)
             {
                 Thread.Sleep(100);
                 if (BootloaderDetected == true)
@@ -196,8 +198,8 @@ namespace ShakeyUploader
                 // Check for keypress to initiate flashing
                 if (Console.KeyAvailable)
                 {
-                    ConsoleKeyInfo key = Console.ReadKey(true);
-                    if (key.Key == ConsoleKey.Enter)
+                    key = Console.ReadKey(true);
+                    if (key.Key == ConsoleKey.Enter && FirmwareUploaded == false)
                     {
                         manualStart = true;
                     }
