@@ -137,16 +137,20 @@ namespace ShakeyUploader
         }
         static void port_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
-            while (serport.BytesToRead > 0)
+            try
             {
-                // ReadLine blocks until a newline arrives. Any line containing "PASSED" marks the
-                // self-test as passed.
-                inputBuffer = serport.ReadLine();
-                if (inputBuffer.Contains("PASSED"))
-                    TestingPassed = true;
+                while (serport.BytesToRead > 0)
+                {
+                    // ReadLine blocks until a newline arrives, and throws if the board is unplugged
+                    // meanwhile. Any line containing "PASSED" marks the self-test as passed.
+                    inputBuffer = serport.ReadLine();
+                    if (inputBuffer.Contains("PASSED"))
+                        TestingPassed = true;
 
-                Console.WriteLine(inputBuffer);
+                    Console.WriteLine(inputBuffer);
+                }
             }
+            catch { }
         }
         static void Main(string[] args)
         {
@@ -163,6 +167,7 @@ namespace ShakeyUploader
             backgroundWorker1.DoWork +=
                 new DoWorkEventHandler(backgroundWorker1_DoWork);
             backgroundWorker1.RunWorkerAsync();
+            serport.DataReceived += new SerialDataReceivedEventHandler(port_DataReceived);
 
             string Params;
             string HEX;
@@ -180,13 +185,21 @@ namespace ShakeyUploader
                     BootloaderDetected = false;
                     FileName = AVRDudeFilename;
                     AVRDudeConf = AVRDudeConfFilename;
-                    HEX = FactoryHEXFilename;
+                    // Until the board has passed its self-test, the bootloader gets the test firmware.
+                    // The result is used up here, so a board that starts again is not reset untested.
+                    HEX = FactoryTestHEXFilename;
+                    if (TestingPassed == true)
+                        HEX = FactoryHEXFilename;
+                    TestingPassed = false;
                     // The avr109 protocol at 57600 talks to the bootloader over its own COM port.
                     // -D skips the chip erase, so the bootloader flashed earlier stays in place.
                     Params = "-q -patmega32u4 -cavr109 -P" + BootloaderComPort + " -b57600 -D -Uflash:w:";
                     if (LaunchAvrDude(FileName, AVRDudeConf, HEX, Params) == 0)
                     {
-                        Console.WriteLine("\r\nProgramming completed. Board PASSED, remove board for packaging.");
+                        if (HEX == FactoryHEXFilename)
+                            Console.WriteLine("\r\nProgramming completed. Board PASSED, remove board for packaging.");
+                        else
+                            Console.WriteLine("\r\nProgramming completed, starting test firmware.");
                         FirmwareUploaded = true;
                     }
                     else
@@ -210,6 +223,8 @@ namespace ShakeyUploader
                 if (manualStart == true & FirmwareUploaded == false)
                 {                    
                     manualStart = false;
+                    // A new board starts here, so no earlier board's self-test result counts for it.
+                    TestingPassed = false;
                     FileName = AVRDudeFilename;
                     AVRDudeConf = AVRDudeConfFilename;
                     HEX = BootloaderHEXFilename;
@@ -231,7 +246,6 @@ namespace ShakeyUploader
                 {
                     serport.PortName = DeviceComPort;
                     serport.BaudRate = 115200;
-                    serport.DataReceived += new SerialDataReceivedEventHandler(port_DataReceived);
                     serport.Handshake = Handshake.None;
                     // DTR is raised so the board's USB serial sees an open host connection before
                     // it sends test output.
@@ -240,6 +254,8 @@ namespace ShakeyUploader
                     try
                     {
                         serport.Open();
+                        // Drops what is left of a line from a board unplugged in the middle of it.
+                        serport.DiscardInBuffer();
                     }
                     catch
                     {
@@ -265,10 +281,9 @@ namespace ShakeyUploader
                             serport.DtrEnable = false;
                             
                             inputBuffer = "";
-                            // Clearing USBDetected ends the wait loop below. Clearing
-                            // TestingPassed stops the next board from reusing this board's result.
+                            // Clearing USBDetected ends the wait loop below. TestingPassed stays
+                            // set, so the bootloader then gets the factory firmware.
                             USBDetected = false;
-                            TestingPassed = false;
 
                             try
                             {

@@ -113,7 +113,8 @@ namespace ShakeyUploader.Tests
 
     public class StationTests
     {
-        // Jobs 1 to 6, then Escape (job 2): stage 1, the board's self-test, the 1200-baud reset and stage 2.
+        // Jobs 1 to 6, then Escape (job 2): stage 1, the test firmware through the bootloader, the board's
+        // self-test, the 1200-baud reset and stage 2.
         [Fact]
         public void BoardIsProgrammedTestedAndGivenItsFirmware()
         {
@@ -122,6 +123,11 @@ namespace ShakeyUploader.Tests
                 station.Type("\r");
                 station.WaitFor("-Cavrdude.conf -q -B1 -pm32u4 -cusbtiny -Pusb -U efuse:w:0xcb:m -U hfuse:w:0xd8:m -U lfuse:w:0xff:m -Uflash:w:Caterina-shakey.hex:i");
                 station.WaitFor("Programming completed, plug in USB cable.");
+                string bootloader = Path.Combine(station.Ports, "USB\\VID_310A&PID_1000\\1");
+                File.CreateSymbolicLink(bootloader, "/dev/null");
+                station.WaitFor("-cavr109 -P/dev/null -b57600 -D -Uflash:w:ShakeyFactoryTest.hex:i");
+                station.WaitFor("Programming completed, starting test firmware.");
+                File.Delete(bootloader);
                 station.PlugBoard("LED OK", "Self test PASSED");
                 station.WaitFor("Found board on /dev/pts/");
                 station.WaitFor("LED OK");
@@ -136,9 +142,10 @@ namespace ShakeyUploader.Tests
             }
         }
 
-        // Job 7, and ports of other boards: a board removed before PASSED ends the wait, and Enter starts
-        // stage 1 again; an Enter while the firmware is uploaded is not kept for after the next removal;
-        // a port with another VID or PID is ignored.
+        // Job 7, and ports of other boards: a board removed before PASSED, in the middle of a line, ends the
+        // wait, and Enter starts stage 1 again; the next board's lines come without that line's rest; an
+        // Enter while the firmware is uploaded is not kept for after the next removal; a port with another
+        // VID or PID is ignored.
         [Fact]
         public void BoardRemovedBeforePassingLetsEnterStartTheNextBoard()
         {
@@ -148,7 +155,7 @@ namespace ShakeyUploader.Tests
                 station.WaitFor("Programming completed, plug in USB cable.");
                 File.CreateSymbolicLink(Path.Combine(station.Ports, "USB\\VID_1234&PID_1001\\1"), "/dev/zero");
                 File.CreateSymbolicLink(Path.Combine(station.Ports, "USB\\VID_310A&PID_1002\\1"), "/dev/zero");
-                station.PlugBoard("LED FAIL");
+                station.PlugBoard("LED FAIL", "Self te\\c");
                 station.WaitFor("Found board on /dev/pts/");
                 station.WaitFor("LED FAIL");
                 station.UnplugBoard();
@@ -156,6 +163,10 @@ namespace ShakeyUploader.Tests
                 station.Type("\r");
                 station.WaitFor("Programming completed, plug in USB cable.");
                 station.Type("\r");
+                station.PlugBoard("LED FAIL");
+                station.WaitFor("LED FAIL");
+                station.UnplugBoard();
+                station.WaitFor("Board REMOVED!");
                 string port = Path.Combine(station.Ports, "USB\\VID_310A&PID_1001\\1");
                 File.CreateSymbolicLink(port, "/dev/null");
                 station.WaitFor("Unable to open COM /dev/null");
@@ -164,6 +175,7 @@ namespace ShakeyUploader.Tests
                 Assert.Equal(0, station.Escape());
                 Assert.Equal(3, station.Output.Split("-cusbtiny").Length);
                 Assert.DoesNotContain("/dev/zero", station.Output);
+                Assert.DoesNotContain("Self te", station.Output);
             }
         }
 
