@@ -171,8 +171,6 @@ namespace ShakeyUploader
 
             string Params;
             string HEX;
-            string AVRDudeConf;
-            string FileName;
 
             ConsoleKeyInfo key = new ConsoleKeyInfo();
 
@@ -183,8 +181,6 @@ namespace ShakeyUploader
                 if (BootloaderDetected == true)
                 {
                     BootloaderDetected = false;
-                    FileName = AVRDudeFilename;
-                    AVRDudeConf = AVRDudeConfFilename;
                     // Until the board has passed its self-test, the bootloader gets the test firmware.
                     // The result is used up here, so a board that starts again is not reset untested.
                     HEX = FactoryTestHEXFilename;
@@ -194,7 +190,7 @@ namespace ShakeyUploader
                     // The avr109 protocol at 57600 talks to the bootloader over its own COM port.
                     // -D skips the chip erase, so the bootloader flashed earlier stays in place.
                     Params = "-q -patmega32u4 -cavr109 -P" + BootloaderComPort + " -b57600 -D -Uflash:w:";
-                    if (LaunchAvrDude(FileName, AVRDudeConf, HEX, Params) == 0)
+                    if (LaunchAvrDude(AVRDudeFilename, AVRDudeConfFilename, HEX, Params) == 0)
                     {
                         if (HEX == FactoryHEXFilename)
                             Console.WriteLine("\r\nProgramming completed. Board PASSED, remove board for packaging.");
@@ -225,13 +221,11 @@ namespace ShakeyUploader
                     manualStart = false;
                     // A new board starts here, so no earlier board's self-test result counts for it.
                     TestingPassed = false;
-                    FileName = AVRDudeFilename;
-                    AVRDudeConf = AVRDudeConfFilename;
                     HEX = BootloaderHEXFilename;
                     // This first stage uses the USB programmer, not a COM port. It writes the
                     // fuses and the bootloader in one AVRDUDE run.
                     Params = "-q -B1 -pm32u4 -cusbtiny -Pusb -U efuse:w:0xcb:m -U hfuse:w:0xd8:m -U lfuse:w:0xff:m -Uflash:w:";
-                    if (LaunchAvrDude(FileName, AVRDudeConf, HEX, Params) == 0)
+                    if (LaunchAvrDude(AVRDudeFilename, AVRDudeConfFilename, HEX, Params) == 0)
                     {
                         Console.WriteLine("\r\nProgramming completed, plug in USB cable.");
                         FirmwareUploaded = true;
