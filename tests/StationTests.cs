@@ -113,8 +113,8 @@ namespace ShakeyUploader.Tests
 
     public class StationTests
     {
-        // Jobs 1 to 6, then Escape (job 2): stage 1, the test firmware through the bootloader, the board's
-        // self-test, the 1200-baud reset and stage 2.
+        // The programmer stage, the test firmware through the bootloader, the board's self-test, the
+        // 1200-baud reset, the factory firmware through the bootloader, then Escape.
         [Fact]
         public void BoardIsProgrammedTestedAndGivenItsFirmware()
         {
@@ -142,10 +142,10 @@ namespace ShakeyUploader.Tests
             }
         }
 
-        // Job 7, and ports of other boards: a board removed before PASSED, in the middle of a line, ends the
-        // wait, and Enter starts stage 1 again; the next board's lines come without that line's rest; an
-        // Enter while the firmware is uploaded is not kept for after the next removal; a port with another
-        // VID or PID is ignored.
+        // A board removed before PASSED, in the middle of a line, ends the wait, and Enter starts the
+        // programmer stage again; the next board's lines come without that line's rest; an Enter while
+        // the firmware is uploaded is not kept for after the next removal; a port with another VID or PID
+        // is ignored.
         [Fact]
         public void BoardRemovedBeforePassingLetsEnterStartTheNextBoard()
         {
@@ -179,7 +179,8 @@ namespace ShakeyUploader.Tests
             }
         }
 
-        // Job 3's failures: avrdude failing on a bad hex file, and avrdude.exe missing (exit code -1).
+        // The programmer stage's failures: avrdude failing on a bad hex file, and avrdude.exe missing
+        // (exit code -1).
         [Fact]
         public void FailedProgrammingIsReported()
         {
