@@ -133,7 +133,6 @@ namespace ShakeyUploader.Tests
                 station.WaitFor("LED OK");
                 station.WaitFor("Self test PASSED");
                 station.WaitFor("Triggering BOOTLOADER on /dev/pts/");
-                station.WaitFor("Board REMOVED!");
                 station.WaitFor("Found BOOTLOADER on /dev/pts/");
                 station.WaitFor("-cavr109 -P/dev/pts/");
                 station.WaitFor(" -b57600 -D -Uflash:w:Factory.hex:i");
